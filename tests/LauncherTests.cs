@@ -130,6 +130,7 @@ public sealed class LauncherTests : IDisposable
                     Thread.Sleep(200);
                 }
                 Assert.NotNull(Get("http://127.0.0.1:47631/spiresofazeroth/"));
+                // The launcher looks for the game window every 100 ms once the page is there.
                 Thread.Sleep(2000);
                 Process.GetProcessById(Browser("")).Kill();
                 Assert.True(ecos.WaitForExit(10000));
