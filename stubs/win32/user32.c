@@ -137,16 +137,20 @@ int GetMonitorInfo(intptr_t monitor, MonitorInfo *info) {
 }
 
 /* X has no window styles: keep the value that was set for each window. */
+static Long *stored(intptr_t window, int index) {
+    Long *item = longs;
+    while (item && (item->window != (Window)window || item->index != index)) item = item->next;
+    return item;
+}
+
 intptr_t GetWindowLongPtrW(intptr_t window, int index) {
-    for (Long *item = longs; item; item = item->next)
-        if (item->window == (Window)window && item->index == index) return item->value;
-    return 0;
+    Long *item = stored(window, index);
+    return item ? item->value : 0;
 }
 
 intptr_t SetWindowLongPtrW(intptr_t window, int index, intptr_t value) {
-    intptr_t old = GetWindowLongPtrW(window, index);
-    Long *item = longs;
-    while (item && (item->window != (Window)window || item->index != index)) item = item->next;
+    Long *item = stored(window, index);
+    intptr_t old = item ? item->value : 0;
     if (!item && (item = calloc(1, sizeof *item))) {
         *item = (Long){ (Window)window, index, 0, longs };
         longs = item;
