@@ -143,9 +143,10 @@ public sealed class LauncherTests : IDisposable
                 {
                     ecos.Kill();
                 }
-                if (Browser("") != 0)
+                int browser = Browser("");
+                if (browser != 0)
                 {
-                    Process.GetProcessById(Browser("")).Kill();
+                    Process.GetProcessById(browser).Kill();
                 }
             }
         }
