@@ -169,8 +169,8 @@ internal static class Program {
             if (Server.HasExited) { File.WriteAllText(Path.Combine(Root, "server-error.txt"), errors.ToString()); throw new InvalidOperationException("No se pudo abrir el servidor del juego. Los datos anteriores se conservan."); }
             health = Health(HealthUrl); if (health != null && health.Contains("\"requestGuards\":true")) {
                 if (isolated) {
-                    string state = Health("http://127.0.0.1:" + port + "/api/account/state"), page = Health(GameUrl), portrait = Health("http://127.0.0.1:" + port + "/spiresofazeroth/locales/es.json");
-                    if (state == null || !state.Contains("\"authenticated\":false") || page == null || !page.Contains("data-standalone=\"true\"") || portrait == null) throw new InvalidOperationException("La comprobación del juego empaquetado no se ha completado.");
+                    string state = Health("http://127.0.0.1:" + port + "/api/account/state"), page = Health(GameUrl), translation = Health("http://127.0.0.1:" + port + "/spiresofazeroth/locales/es.json");
+                    if (state == null || !state.Contains("\"authenticated\":false") || page == null || !page.Contains("data-standalone=\"true\"") || translation == null) throw new InvalidOperationException("La comprobación del juego empaquetado no se ha completado.");
                     if (Health("http://127.0.0.1:" + port + "/tests/settings-preview.html") != null || Health("http://127.0.0.1:" + port + "/server-data/arena.json") != null) throw new InvalidOperationException("El paquete expone un archivo privado o de pruebas.");
                     File.WriteAllText(Path.Combine(Root, "smoke-ok.txt"), Build + "\n" + health + "\n" + state + "\nJuego, traducción y archivos privados comprobados.");
                 }
