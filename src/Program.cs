@@ -112,7 +112,7 @@ internal static class Program {
         }
         return target;
     }
-    static string Health(string url) {
+    static string Fetch(string url) {
         try {
             var request = (HttpWebRequest)WebRequest.Create(url); request.Timeout = 1200; request.ReadWriteTimeout = 1200; request.Proxy = null;
             using (WebResponse response = request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
@@ -141,7 +141,7 @@ internal static class Program {
         }
         GameUrl = "http://127.0.0.1:" + port + "/spiresofazeroth/";
         HealthUrl = "http://127.0.0.1:" + port + "/api/arena/health";
-        string health = Health(HealthUrl);
+        string health = Fetch(HealthUrl);
         if (health != null) {
             if (!isolated && health.Contains("\"protocol\":1") && health.Contains("\"socialProtocol\":3")) return;
             throw new InvalidOperationException("El puerto del juego está ocupado. Cierra la otra instancia antes de abrir esta copia.");
@@ -167,11 +167,11 @@ internal static class Program {
         for (int attempt = 0; attempt < 100; attempt++) {
             cancellation.ThrowIfCancellationRequested();
             if (Server.HasExited) { File.WriteAllText(Path.Combine(Root, "server-error.txt"), errors.ToString()); throw new InvalidOperationException("No se pudo abrir el servidor del juego. Los datos anteriores se conservan."); }
-            health = Health(HealthUrl); if (health != null && health.Contains("\"requestGuards\":true")) {
+            health = Fetch(HealthUrl); if (health != null && health.Contains("\"requestGuards\":true")) {
                 if (isolated) {
-                    string state = Health("http://127.0.0.1:" + port + "/api/account/state"), page = Health(GameUrl), translation = Health("http://127.0.0.1:" + port + "/spiresofazeroth/locales/es.json");
+                    string state = Fetch("http://127.0.0.1:" + port + "/api/account/state"), page = Fetch(GameUrl), translation = Fetch("http://127.0.0.1:" + port + "/spiresofazeroth/locales/es.json");
                     if (state == null || !state.Contains("\"authenticated\":false") || page == null || !page.Contains("data-standalone=\"true\"") || translation == null) throw new InvalidOperationException("La comprobación del juego empaquetado no se ha completado.");
-                    if (Health("http://127.0.0.1:" + port + "/tests/settings-preview.html") != null || Health("http://127.0.0.1:" + port + "/server-data/arena.json") != null) throw new InvalidOperationException("El paquete expone un archivo privado o de pruebas.");
+                    if (Fetch("http://127.0.0.1:" + port + "/tests/settings-preview.html") != null || Fetch("http://127.0.0.1:" + port + "/server-data/arena.json") != null) throw new InvalidOperationException("El paquete expone un archivo privado o de pruebas.");
                     File.WriteAllText(Path.Combine(Root, "smoke-ok.txt"), Build + "\n" + health + "\n" + state + "\nJuego, traducción y archivos privados comprobados.");
                 }
                 return;
