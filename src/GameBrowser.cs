@@ -263,7 +263,7 @@ internal sealed class GameBrowser : IDisposable
             throw new InvalidOperationException("No se pudo activar la pantalla completa.");
         }
         ShowWindow(window, 9);
-        long style = ((IntPtr)GetWindowLongPtr(window, -16)).ToInt64();
+        long style = GetWindowLongPtr(window, -16);
         SetWindowLongPtr(window, -16, new IntPtr(style & ~12845056));
         Rect bounds = info.Monitor;
         if (!SetWindowPos(window, IntPtr.Zero, bounds.Left, bounds.Top,

@@ -7,7 +7,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Reflection;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -29,7 +28,7 @@ internal static class Program {
         Root = Environment.GetEnvironmentVariable("ECOS_DESKTOP_DATA_ROOT");
         if (String.IsNullOrWhiteSpace(Root)) Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EcosDeAzeroth");
         Root = Path.GetFullPath(Root);
-        if (Array.IndexOf<string>(args, "--smoke-test") >= 0) {
+        if (Array.IndexOf(args, "--smoke-test") >= 0) {
             try {
                 Prepare(true);
                 return 0;
