@@ -264,10 +264,10 @@ internal sealed class GameBrowser : IDisposable
         }
         ShowWindow(window, 9);
         long style = GetWindowLongPtr(window, -16);
-        SetWindowLongPtr(window, -16, new IntPtr(style & ~12845056));
+        SetWindowLongPtr(window, -16, new IntPtr(style & ~0xC40000));
         Rect bounds = info.Monitor;
         if (!SetWindowPos(window, IntPtr.Zero, bounds.Left, bounds.Top,
-            bounds.Right - bounds.Left, bounds.Bottom - bounds.Top, 96))
+            bounds.Right - bounds.Left, bounds.Bottom - bounds.Top, 0x60))
         {
             throw new InvalidOperationException("No se pudo activar la pantalla completa.");
         }
